@@ -116,7 +116,7 @@ public class MailTests
         using var eml = new MemoryStream();
         message.WriteTo(eml);
         var copy = MimeMessage.Load(new MemoryStream(eml.ToArray()));
-        Assert.Equal(("Binnenin", "ingesloten"), (copy.Subject, copy.TextBody.TrimEnd()));
+        Assert.Equal(("Binnenin", "ingesloten"), (copy.Subject, copy.TextBody?.TrimEnd()));
     }
 
     [Fact]
