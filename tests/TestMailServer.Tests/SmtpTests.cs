@@ -70,16 +70,12 @@ public class SmtpTests
 
         using (var dropped = new SmtpTestClient(server.Port))
         {
-            dropped.Send("MAIL FROM:<app@test>");
-            dropped.Send("RCPT TO:<a@test>");
-            dropped.Send("DATA");
+            dropped.BeginData();
             dropped.Write("Subject: half\r\n\r\nnever ended\r\n");
         }
 
         using var client = new SmtpTestClient(server.Port);
-        client.Send("MAIL FROM:<app@test>");
-        client.Send("RCPT TO:<a@test>");
-        client.Send("DATA");
+        client.BeginData();
         var line = Encoding.ASCII.GetBytes(new string('x', 1022) + "\r\n");
         for (var sent = 0; sent <= SmtpServer.MaxMessageSize; sent += line.Length)
         {
@@ -88,9 +84,7 @@ public class SmtpTests
         Assert.StartsWith("552", client.Send("."));
         Assert.Empty(delivered);
 
-        client.Send("MAIL FROM:<app@test>");
-        client.Send("RCPT TO:<a@test>");
-        client.Send("DATA");
+        client.BeginData();
         Assert.StartsWith("250", client.Send("Subject: kaal\n\nregel\n."));
         Assert.Equal("Subject: kaal\r\n\r\nregel\r\n", Encoding.UTF8.GetString(Assert.Single(delivered).Data));
     }
@@ -105,9 +99,7 @@ public class SmtpTests
         server.MessageReceived += message => store.Save(message);
 
         using var client = new SmtpTestClient(server.Port);
-        client.Send("MAIL FROM:<app@test>");
-        client.Send("RCPT TO:<a@test>");
-        client.Send("DATA");
+        client.BeginData();
         Assert.StartsWith("451", client.Send("Subject: x\r\n\r\ny\r\n."));
         Assert.StartsWith("250", client.Send("MAIL FROM:<app@test>"));
     }

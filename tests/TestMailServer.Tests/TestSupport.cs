@@ -57,11 +57,19 @@ internal sealed class SmtpTestClient : IDisposable
         return Read();
     }
 
+    /// MAIL FROM, RCPT TO and DATA, up to the 354 that asks for the message.
+    public void BeginData()
+    {
+        Send("MAIL FROM:<app@test>");
+        Send("RCPT TO:<a@test>");
+        Assert.StartsWith("354", Send("DATA"));
+    }
+
     public void Write(string text) => _stream.Write(Encoding.UTF8.GetBytes(text));
 
     public void Write(byte[] bytes) => _stream.Write(bytes);
 
-    public string Read()
+    private string Read()
     {
         var reply = new StringBuilder();
         string? line;
