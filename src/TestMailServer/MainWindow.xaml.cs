@@ -231,7 +231,6 @@ public partial class MainWindow : Window
         }
 
         MimeKit.MimeMessage message;
-        List<AttachmentInfo> attachments;
         try
         {
             message = item.LoadMessage();
@@ -255,7 +254,7 @@ public partial class MainWindow : Window
         DateText.Text = $"ontvangen {item.ReceivedAt:dd/MM/yyyy HH:mm:ss}"
             + (message.Date != DateTimeOffset.MinValue ? $"   (Date-header: {message.Date:dd/MM/yyyy HH:mm:ss zzz})" : "");
 
-        attachments = [.. message.Attachments.Select(a => new AttachmentInfo(a))];
+        List<AttachmentInfo> attachments = [.. message.Attachments.Select(a => new AttachmentInfo(a))];
         AttachmentList.ItemsSource = attachments;
         AttachmentsRow.Visibility = attachments.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
